@@ -23,9 +23,9 @@ class MainClass
 
   public static void GenerateKey()
   {
-    byte[] r0_ascii = fileEncoding.GetBytes("S.E.C.R.E.T" + GetValue("REG_NAME"));
+    byte[] hashInput = fileEncoding.GetBytes("S.E.C.R.E.T" + GetValue("REG_NAME"));
     MD5 md5 = new MD5CryptoServiceProvider();
-    KeyData = md5.ComputeHash(r0_ascii);
+    KeyData = md5.ComputeHash(hashInput);
     KeyDisplayFileName = "key.bin";
     KeyMIMEType = "application/octet-stream";
   }
