@@ -76,9 +76,9 @@ class MainClass
   public static void WriteOutputData(string pathname, byte[] data)
   {
     FileStream fs = new FileStream(pathname, FileMode.Create);
-    using (BinaryWriter sw = new BinaryWriter(fs))
+    using (BinaryWriter bw = new BinaryWriter(fs))
     {
-      sw.Write(data);
+      bw.Write(data);
     }
   }
   
